@@ -174,6 +174,7 @@ namespace Minonex.Services.Coldfusion.Backend
             if ( !mutex.WaitOne(60 * 1000, false) )
             {
                 message = String.Format("Action timed out while waiting to execute command {0} with arguments {1}. ", cmd, param);
+                mutex.Close();
                 throw new Exception(message);
             }
 
@@ -197,6 +198,7 @@ namespace Minonex.Services.Coldfusion.Backend
                 // The mutex is released on both success and failure. The early return on exit code
                 // 0 also passes through here, so only a failing run reaches the throw below.
                 mutex.ReleaseMutex();
+                mutex.Close();
             }
             
             throw new Exception(message);
