@@ -135,8 +135,7 @@ namespace Minonex.Services.Coldfusion.Backend
             {
                 try
                 {
-                    MinonexServiceBackend serviceBackend = new MinonexServiceBackend();
-                    return serviceBackend.GetServerIPAddress();
+                    return new MinonexServiceBackend().GetServerIPAddress();
                 }
                 catch
                 {
