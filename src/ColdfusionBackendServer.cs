@@ -135,7 +135,7 @@ namespace Minonex.Services.Coldfusion.Backend
             {
                 try
                 {
-                    return new MinonexServiceBackend().GetServerIPAddress();
+                    return m_eblib.GetServerIPAddress();
                 }
                 catch
                 {
